@@ -26,7 +26,7 @@ namespace FXTS2_Watchdog
     public partial class MainWindow : Window
     {
         private readonly TimeSpan _interval = TimeSpan.FromMinutes(60); // Interval between check.
-        private DateTime _lastDate = DateTime.UtcNow.AddDays(-1); //Date when we detected problem.
+        private DateTime _lastDate = DateTime.UtcNow.AddDays(-1); //Date when we detected problem and sent the alert.
         private readonly Timer _timer;
         private const string OptionsFilename = "options.json";
         private readonly GeneralOptions _options;
@@ -73,11 +73,12 @@ namespace FXTS2_Watchdog
                 }
                 catch (ArgumentNullException)
                 {
+                    MailNotSent();
                     return;
                 }
                 catch (ParseException)
                 {
-
+                    MailNotSent();
                     return;
                 }
 
@@ -103,71 +104,77 @@ namespace FXTS2_Watchdog
                     }
                     catch (ArgumentNullException)
                     {
+                        MailNotSent();
                         return;
                     }
                     catch (ArgumentOutOfRangeException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (ArgumentException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (ObjectDisposedException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (MailKit.ServiceNotConnectedException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (MailKit.ServiceNotAuthenticatedException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (InvalidOperationException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (OperationCanceledException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (System.Net.Sockets.SocketException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (System.IO.IOException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (SaslException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (MailKit.ProtocolException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (AuthenticationException)
                     {
-
+                        MailNotSent();
                         return;
                     }
                     catch (MailKit.CommandException)
                     {
-
+                        MailNotSent();
+                        return;
+                    }
+                    catch (SslHandshakeException)
+                    {
+                        MailNotSent();
                         return;
                     }
                 }
@@ -180,6 +187,16 @@ namespace FXTS2_Watchdog
                     statusLabel.Foreground = _okBrush;
                 });
             }
+        }
+
+        // The alert mail was not sent: show it, and check again on the next tick instead of waiting an hour.
+        private void MailNotSent()
+        {
+            _lastDate = DateTime.UtcNow - _interval;
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                statusLabel.Content = "Fail, mail not sent";
+            });
         }
 
         void Button_Click(object sender, RoutedEventArgs e)
