@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Timers;
 using System.IO;
 using System.Linq;
@@ -30,7 +29,7 @@ namespace FXTS2_Watchdog
         private readonly Timer _timer;
         private const string OptionsFilename = "options.json";
         private readonly GeneralOptions _options;
-        private readonly System.Windows.Media.SolidColorBrush _failedBrush = new SolidColorBrush(Color.FromRgb(255, 0, 0));
+        private readonly SolidColorBrush _failedBrush = new SolidColorBrush(Color.FromRgb(255, 0, 0));
         private readonly SolidColorBrush _okBrush = new SolidColorBrush(Color.FromRgb(0, 255, 0));
 
         public MainWindow()
@@ -147,7 +146,7 @@ namespace FXTS2_Watchdog
                         MailNotSent();
                         return;
                     }
-                    catch (System.IO.IOException)
+                    catch (IOException)
                     {
                         MailNotSent();
                         return;
